@@ -40,7 +40,7 @@ namespace RENRIVAN.Wellerio.JsonRPC
             m_server = new RequestHandleServer(this);
 
             // カスタムActiveXのGUIDを取得
-            m_prjWellerioActiveXClassType = Type.GetTypeFromProgID(PrjWellerioActiveXName);
+            m_prjWellerioActiveXClassType = prjWellerioActiveXObj.GetType();
             if (m_prjWellerioActiveXClassType == null)
             {
                 throw new ApplicationException("fail to GetTypeFromProgID(" + PrjWellerioActiveXName + ")");
