@@ -419,6 +419,31 @@ namespace RENRIVAN.Wellerio.JsonRPC
 			Call(methodName, args);
 		}
 
+		/// <summary>
+		/// Asks the GUI to run a method. The request carries no callback address, and there is no
+		/// answer or Terminate to wait for.
+		/// </summary>
+		public void Call(string methodName, IList<object> args)
+		{
+			try {
+				// WebSocket接続を開始する.
+				Open();
+
+				var reqJsonStr = JsonConvert.SerializeObject(new { method_name = methodName, method_args = args }, Newtonsoft.Json.Formatting.None);
+
+				if ( m_websocket.Handshaked ) {
+					// 送信する.
+					m_websocket.Send(reqJsonStr);
+				} else {
+					RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
+					RequestHandler.Exit();
+				}
+			} catch ( Exception e ) {
+				RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。(" + e.Message + ")");
+				RequestHandler.Exit();
+			}
+		}
+
 		#endregion
 
 		#endregion
@@ -435,9 +460,9 @@ namespace RENRIVAN.Wellerio.JsonRPC
                 // every close is reported and followed by Exit.
                 RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。（websocket.Closed）");
 
-                // Nulling the shared socket here makes a later Terminate skip the Close call.
+                // Nulling the shared socket here makes a later Terminate skip the Close call. The
+                // socket is closed already: Close() on it would raise Closed again, and again.
                 if (m_websocket != null) {
-                    m_websocket.Close();
                     m_websocket = null;
                 }
 

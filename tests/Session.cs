@@ -70,6 +70,8 @@ namespace RENRIVAN.Wellerio.JsonRPC.Tests
                 throw new XunitException("still running; seen:\n" + string.Join("\n", Seen));
             }
             m_process.WaitForExit();
+            string line;
+            while (m_lines.TryTake(out line)) { Seen.Add(line); }
             return m_process.ExitCode;
         }
 
