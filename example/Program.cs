@@ -10,29 +10,20 @@ namespace Example
 {
     public static class Program
     {
-        // Kept referenced for the whole run, with its finalizer suppressed: ~RequestHandler calls
-        // Exit, whose Environment.Exit hangs Mono for ever when a finalizer runs it at shutdown,
-        // and a handler collected while the host waits would end the session in the middle.
-        private static RequestHandler s_handler;
-        // Kept and suppressed for the same reason: ~ExtJSDialog calls Exit too.
-        private static EchoDialog s_dialog;
-
         public static void Main(string[] args)
         {
             if (args[0] == "extdialog")
             {
-                s_dialog = new EchoDialog(args[1]);
-                GC.SuppressFinalize(s_dialog);
-                Console.WriteLine(s_dialog.ShowDialog(int.Parse(args[2]), int.Parse(args[3])));
+                var dialog = new EchoDialog(args[1]);
+                Console.WriteLine(dialog.ShowDialog(int.Parse(args[2]), int.Parse(args[3])));
                 return;
             }
 
             var host = new prjWellerioActiveX.clsStart();
-            s_handler = new RequestHandler();
-            GC.SuppressFinalize(s_handler);
-            s_handler.Start(host);
+            var handler = new RequestHandler();
+            handler.Start(host);
             var proxy = new Proxy();
-            proxy.Init(s_handler.GetLocalIP(), s_handler.GetLocalPort());
+            proxy.Init(handler.GetLocalIP(), handler.GetLocalPort());
 
             switch (args[0])
             {
@@ -84,8 +75,12 @@ namespace Example
                     break;
             }
 
-            // As the host's event loop: waits until the library ends the process (RequestHandler.Exit).
-            Thread.Sleep(Timeout.Infinite);
+            // As the host's event loop: runs until WellerioRun ends it, and every other end is the
+            // library's (RequestHandler.Exit ends the process). After Run the host goes on and ends,
+            // once the GUI connection that Terminate closes has had time to close: Mono may crash when
+            // the process ends in the middle of that.
+            host.Ran.WaitOne();
+            Thread.Sleep(1000);
         }
     }
 

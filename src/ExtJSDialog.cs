@@ -19,12 +19,6 @@ namespace RENRIVAN.Wellerio.JsonRPC
             m_server = null;
         }
 
-        // デストラクタ
-        ~ExtJSDialog()
-        {
-            this.Exit();
-        }
-
         public virtual string GetGenus()
         {
             return ("");

@@ -34,8 +34,8 @@ namespace RENRIVAN.Wellerio.JsonRPC
 		//======================================================================
 		private static WebSocket m_websocket = null;
 		/// <summary>
-		/// Set only by Terminate. A request method creates it after sending, so a Terminate that
-		/// runs before that point finds it null and does not release the later wait.
+		/// Set only by Terminate. A request method creates it before sending, so a Terminate that
+		/// comes at once still releases the wait.
 		/// </summary>
 		private static System.Threading.ManualResetEventSlim MRES = null;
 		/// <summary>
@@ -135,7 +135,7 @@ namespace RENRIVAN.Wellerio.JsonRPC
             {
 				// FileMode.Open throws when the file does not exist; the catch below reports the
 				// exception message.
-				using (var fStream = new FileStream(remotePortTempFilePath, FileMode.Open))
+				using (var fStream = new FileStream(remotePortTempFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
 					// Read with code page 932, and only the first line is used. A first line of
 					// 51234 yields port 51234, while an empty file makes ReadLine return null and
@@ -226,12 +226,12 @@ namespace RENRIVAN.Wellerio.JsonRPC
 			
 			    // Handshaked is true only when Open received the Opened event within its timeout.
 			    if ( m_websocket.Handshaked ) {
+				    var mres = MRES = new System.Threading.ManualResetEventSlim(false);
         			// 送信する.
         			m_websocket.Send(reqJsonStr);
 				    // After sending, the calling thread blocks here until Terminate sets this
 				    // event.
-				    MRES = new System.Threading.ManualResetEventSlim(false);
-				    MRES.Wait();
+				    mres.Wait();
 				    MRES = null;
         		} else {
 			        RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
@@ -342,10 +342,10 @@ namespace RENRIVAN.Wellerio.JsonRPC
 			
 				// Same send-and-wait sequence as Show.
 				if ( m_websocket.Handshaked ) {
+					var mres = MRES = new System.Threading.ManualResetEventSlim(false);
 					// 送信する.
 					m_websocket.Send(reqJsonStr);
-					MRES = new System.Threading.ManualResetEventSlim(false);
-					MRES.Wait();
+					mres.Wait();
 					MRES = null;
 				} else {
 					RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
@@ -387,10 +387,10 @@ namespace RENRIVAN.Wellerio.JsonRPC
 
 				// Same send-and-wait sequence as Show and Edit.
 				if ( m_websocket.Handshaked ) {
+					var mres = MRES = new System.Threading.ManualResetEventSlim(false);
 					// 送信する.
 					m_websocket.Send(reqJsonStr);
-					MRES = new System.Threading.ManualResetEventSlim(false);
-					MRES.Wait();
+					mres.Wait();
 					MRES = null;
 				} else {
 					RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
@@ -456,8 +456,10 @@ namespace RENRIVAN.Wellerio.JsonRPC
 		{
 			// WebSocketの closed を検知したときに呼ばれるメソッドを結い付ける.
 			m_websocket.Closed += (s, e) => {
-                // Runs whenever the connection closes, including a close started by Terminate, so
-                // every close is reported and followed by Exit.
+                // A socket that Terminate has let go, or that Init has replaced, closes as asked.
+                if (s != m_websocket) {
+                    return;
+                }
                 RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。（websocket.Closed）");
 
                 // Nulling the shared socket here makes a later Terminate skip the Close call. The
@@ -489,8 +491,10 @@ namespace RENRIVAN.Wellerio.JsonRPC
 		{
 			// The null checks let Terminate run before Init, or more than once, without effect.
 			if (m_websocket != null) {
-				m_websocket.Close();
+				// Let go of the socket before closing it, so that its Closed handler sees no failure.
+				WebSocket websocket = m_websocket;
 				m_websocket = null;
+				websocket.Close();
 			}
 
 			// Setting the event releases a request method blocked in Wait, which then returns to

@@ -76,6 +76,7 @@ namespace RENRIVAN.Wellerio.JsonRPC
 			    // WebSocketのサーバをクライアントからの接続を待つように設定する。
 			    if (!server.Setup(GetLocalIP(), GetLocalPort()))
 			    {
+				    server = null;
 				    throw new ApplicationException(string.Format("fail to appServer.Setup({0}, {1})", GetLocalIP(), GetLocalPort()));
 			    }
 

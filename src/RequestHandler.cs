@@ -16,15 +16,11 @@ namespace RENRIVAN.Wellerio.JsonRPC
 	[ComVisible(true)]
     public class RequestHandler : RequestHandlerBase
     {
-        // constructor, destructor
+        // constructor
         public RequestHandler()
         {
             m_prjWellerioActiveXObj = null;
             m_server = null;
-        }
-        ~RequestHandler()
-        {
-            Exit();
         }
 
         public void Start(object prjWellerioActiveXObj)

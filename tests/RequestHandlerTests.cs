@@ -27,6 +27,7 @@ namespace RENRIVAN.Wellerio.JsonRPC.Tests
             Assert.Equal("true", Ask("{\"method_name\":\"Run\",\"ifo_filename\":\"" + ifo + "\",\"ifo_contents\":[\"a=1\",\"名前=日本語\"]}"));
             Host.Next("WellerioRun");
             Assert.Equal(0, Host.ExitCode());
+            Assert.DoesNotContain(Host.Seen, line => line.StartsWith("PrtMessage: ") || line == "WellerioExit");
             Assert.Equal(Encoding.GetEncoding(932).GetBytes("a=1\n名前=日本語\n"), File.ReadAllBytes(ifo));
         }
 

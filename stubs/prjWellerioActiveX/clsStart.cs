@@ -3,14 +3,19 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 
 namespace prjWellerioActiveX
 {
     public class clsStart
     {
+        // Set by WellerioRun, where the host's event loop ends and the host goes on to its update.
+        public readonly ManualResetEvent Ran = new ManualResetEvent(false);
+
         public void WellerioRun()
         {
             Console.WriteLine("WellerioRun");
+            Ran.Set();
         }
 
         public void WellerioExit()
