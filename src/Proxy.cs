@@ -207,8 +207,7 @@ namespace RENRIVAN.Wellerio.JsonRPC
 					}
     
 					// File paths get the same normalization as the ifo path above.
-					string a1 = RequestHandler.normalizePath( inputFileNames[fileNo] );
-					input_fileinfo_array[fileNo] = new ShowRequestInputFileInfo( a1,
+					input_fileinfo_array[fileNo] = new ShowRequestInputFileInfo( RequestHandler.normalizePath( inputFileNames[fileNo] ),
 	                                                                             inputFileArgNames[fileNo], 
 	                                                                             nRowNums[fileNo], 
 	                                                                             nColNums[fileNo], 
