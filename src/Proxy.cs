@@ -370,12 +370,12 @@ namespace RENRIVAN.Wellerio.JsonRPC
             try {
                 // ICONサーバに送信するReqを作る。
                 // VAPのプロジェクト情報を構築
-                string method_name = Path.GetFileNameWithoutExtension(projectName);
+                string projectBaseName = Path.GetFileNameWithoutExtension(projectName);
                 workDirPath = RequestHandler.normalizePath(workDirPath);                // Winの "\" を"/"にする。そうしないと、
                 projectPath = RequestHandler.normalizePath(projectPath);                // 　GUIが" \" を "\_" と認識してしまう。
 
                 // Both paths are normalized first, so the request carries the forward-slash form.
-                DataCubeRequestInfo datacubeRequestInfo = new DataCubeRequestInfo( workDirPath , method_name , iconNumber , projectPath );
+                DataCubeRequestInfo datacubeRequestInfo = new DataCubeRequestInfo( workDirPath , projectBaseName , iconNumber , projectPath );
 
 				// WebSocket接続を開始する.
 				Open();    // Open() 無しで send() を実行した場合は、WebSocketNotOpenException() アプリケーションビューが発生する.
