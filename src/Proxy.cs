@@ -37,7 +37,7 @@ namespace RENRIVAN.Wellerio.JsonRPC
 		/// Set only by Terminate. A request method creates it before sending, so a Terminate that
 		/// comes at once still releases the wait.
 		/// </summary>
-		private static System.Threading.ManualResetEventSlim MRES = null;
+		private static System.Threading.ManualResetEventSlim m_terminatedEvent = null;
 		/// <summary>
 		/// Recreated on every Open and signalled by the socket's Opened event, so each Open waits
 		/// only for its own connection attempt.
@@ -225,13 +225,13 @@ namespace RENRIVAN.Wellerio.JsonRPC
 			
 			    // Handshaked is true only when Open received the Opened event within its timeout.
 			    if ( m_websocket.Handshaked ) {
-				    var mres = MRES = new System.Threading.ManualResetEventSlim(false);
+				    var terminatedEvent = m_terminatedEvent = new System.Threading.ManualResetEventSlim(false);
         			// 送信する.
         			m_websocket.Send(reqJsonStr);
 				    // After sending, the calling thread blocks here until Terminate sets this
 				    // event.
-				    mres.Wait();
-				    MRES = null;
+				    terminatedEvent.Wait();
+				    m_terminatedEvent = null;
         		} else {
 			        RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
 			        RequestHandler.Exit();
@@ -341,11 +341,11 @@ namespace RENRIVAN.Wellerio.JsonRPC
 			
 				// Same send-and-wait sequence as Show.
 				if ( m_websocket.Handshaked ) {
-					var mres = MRES = new System.Threading.ManualResetEventSlim(false);
+					var terminatedEvent = m_terminatedEvent = new System.Threading.ManualResetEventSlim(false);
 					// 送信する.
 					m_websocket.Send(reqJsonStr);
-					mres.Wait();
-					MRES = null;
+					terminatedEvent.Wait();
+					m_terminatedEvent = null;
 				} else {
 					RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
 					RequestHandler.Exit();
@@ -386,11 +386,11 @@ namespace RENRIVAN.Wellerio.JsonRPC
 
 				// Same send-and-wait sequence as Show and Edit.
 				if ( m_websocket.Handshaked ) {
-					var mres = MRES = new System.Threading.ManualResetEventSlim(false);
+					var terminatedEvent = m_terminatedEvent = new System.Threading.ManualResetEventSlim(false);
 					// 送信する.
 					m_websocket.Send(reqJsonStr);
-					mres.Wait();
-					MRES = null;
+					terminatedEvent.Wait();
+					m_terminatedEvent = null;
 				} else {
 					RequestHandler.PrtMessage("GUIに接続できませんでした。VAPを再起動してください。");
 					RequestHandler.Exit();
@@ -498,9 +498,9 @@ namespace RENRIVAN.Wellerio.JsonRPC
 
 			// Setting the event releases a request method blocked in Wait, which then returns to
 			// its COM caller.
-			if (MRES != null) {
-				MRES.Set();
-				MRES = null ;
+			if (m_terminatedEvent != null) {
+				m_terminatedEvent.Set();
+				m_terminatedEvent = null;
 			}
 		}
 	}
