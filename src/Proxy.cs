@@ -463,9 +463,7 @@ namespace RENRIVAN.Wellerio.JsonRPC
 
                 // Nulling the shared socket here makes a later Terminate skip the Close call. The
                 // socket is closed already: Close() on it would raise Closed again, and again.
-                if (m_websocket != null) {
-                    m_websocket = null;
-                }
+                m_websocket = null;
 
                 RequestHandler.Exit();
             };
