@@ -157,19 +157,19 @@ namespace RENRIVAN.Wellerio.JsonRPC
                 // ホストメソッドの引数リストを作る
                 int methodArgCount = (rfc.method_args != null) ? rfc.method_args.Count : 0;
 
-                object[] callActiveXMethodArgs = new object[methodArgCount];
+                object[] methodArgs = new object[methodArgCount];
 
                 if (methodArgCount > 0)
                 {
                     for (int cnt = 0; cnt < methodArgCount; cnt++)
                     {
-                        callActiveXMethodArgs[cnt] = rfc.method_args.ElementAt(cnt);
+                        methodArgs[cnt] = rfc.method_args.ElementAt(cnt);
                     }
                 }
 
                 object retval = null;
 
-                if (!onRecvCmdFromGui(methodName, callActiveXMethodArgs, out retval))
+                if (!onRecvCmdFromGui(methodName, methodArgs, out retval))
                 {
                     session.Send(JsonConvert.SerializeObject(false));
                     session.Close();
