@@ -300,19 +300,18 @@ namespace RENRIVAN.Wellerio.JsonRPC
                     // ホストメソッドのパラメータに、呼び出し相手のメソッド名を詰める
                     callActiveXMethodArgs[0] = rfc.method_name;
 
-                        // ホストメソッドのパラメータに、呼び出し相手のメソッドの引数を詰める
-                        int cnt;
-                        int methodArgCount = (rfc.method_args != null) ? rfc.method_args.Count : 0;
-                        object[] methodArgs = new object[methodArgCount];
-                        if (methodArgCount > 0)
+                    // ホストメソッドのパラメータに、呼び出し相手のメソッドの引数を詰める
+                    int cnt;
+                    int methodArgCount = (rfc.method_args != null) ? rfc.method_args.Count : 0;
+                    object[] methodArgs = new object[methodArgCount];
+                    if (methodArgCount > 0)
+                    {
+                        for (cnt = 0; cnt < methodArgCount; cnt++)
                         {
-                            methodArgs = new object[methodArgCount];
-                            for (cnt = 0; cnt < methodArgCount; cnt++)
-                            {
-                                methodArgs[cnt] = rfc.method_args.ElementAt(cnt);
-                            }
+                            methodArgs[cnt] = rfc.method_args.ElementAt(cnt);
                         }
-                        callActiveXMethodArgs[1] = methodArgs;
+                    }
+                    callActiveXMethodArgs[1] = methodArgs;
 
                     object retval = m_prjWellerioActiveXClassType.InvokeMember(CallActiveXMethodName, BindingFlags.InvokeMethod, null, m_prjWellerioActiveXObj, callActiveXMethodArgs);
 
